@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
@@ -6,6 +7,8 @@ using System.Linq;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Text;
+using System.Text.Json;
+using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Xunit;
@@ -109,6 +112,39 @@ public class ImageMultiShowTests
         Assert.All(old, file => Assert.False(File.Exists(Path.Combine(Images, file))));
     }
 
+    [Fact]
+    public async Task ImageOpensInANewWindowAndPlusBringsUpTheFileChooser()
+    {
+        await Upload(Page("Client"), "one", Png(30, 20), "one.png");
+        using Process driver = Process.Start(new ProcessStartInfo("chromedriver", "--port=9515") { RedirectStandardOutput = true });
+        try
+        {
+            string browser = await WebDriver("session", new { capabilities = new { alwaysMatch = new Dictionary<string, object> {
+                ["goog:chromeOptions"] = new { binary = "/usr/bin/chromium", args = new[] { "--headless", "--no-sandbox", "--disable-gpu", "--disable-quic", "--no-first-run",
+                    "--disable-background-networking", "--disable-component-update", "--disable-sync", "--user-data-dir=" + Directory.CreateTempSubdirectory().FullName } },
+                ["goog:loggingPrefs"] = new { browser = "SEVERE" } } } });
+            await WebDriver(browser + "/url", new { url = Http.BaseAddress + Page("Client") });
+            Assert.Equal("function", await WebDriver(browser + "/execute/sync", new { script = "return typeof $.messager.confirm", args = new object[0] }));
+            Assert.DoesNotContain("\"source\":\"javascript\"", await WebDriver(browser + "/se/log", new { type = "browser" }));
+
+            await WebDriver(browser + "/element/" + await WebDriver(browser + "/element", new { @using = "css selector", value = "#Image1" }) + "/click", new { });
+            string[] windows = JsonNode.Parse(await WebDriver(browser + "/window/handles", null)).AsArray().Select(handle => (string)handle).ToArray();
+            Assert.Equal(2, windows.Length);
+            await WebDriver(browser + "/window", new { handle = windows[1] });
+            Assert.EndsWith(Src(await Http.GetStringAsync(Page("Client"))), await WebDriver(browser + "/url", null));
+            await WebDriver(browser + "/window", new { handle = windows[0] });
+
+            await WebDriver(browser + "/execute/sync", new { script = "window.stays = true; FileUpload1.onclick = function (e) { window.chosen = true; e.preventDefault(); }", args = new object[0] });
+            await WebDriver(browser + "/element/" + await WebDriver(browser + "/element", new { @using = "css selector", value = "#Table1 a" }) + "/click", new { });
+            await Task.Delay(1000);
+            Assert.Equal("true", await WebDriver(browser + "/execute/sync", new { script = "return window.chosen === true && window.stays === true", args = new object[0] }));
+        }
+        finally
+        {
+            driver.Kill(true);
+        }
+    }
+
     static string Page(string table, string usetype = "modify", string more = "") =>
         $"imageMultiShow.aspx?iformid=1&tablename={table}&irecno={Run}&usetype={usetype}{more}";
 
@@ -133,7 +169,7 @@ public class ImageMultiShowTests
     }
 
     // GETs the page, then posts its form back with the fields it rendered, as the browser does.
-    static async Task<string> Post(string url, System.Collections.Generic.Dictionary<string, string> fields, HttpContent file)
+    static async Task<string> Post(string url, Dictionary<string, string> fields, HttpContent file)
     {
         string page = await Http.GetStringAsync(url);
         var form = new MultipartFormDataContent();
@@ -146,6 +182,28 @@ public class ImageMultiShowTests
         HttpResponseMessage response = await Http.PostAsync(url, form);
         Assert.True(response.IsSuccessStatusCode, await response.Content.ReadAsStringAsync());
         return await response.Content.ReadAsStringAsync();
+    }
+
+    // One WebDriver command to the chromedriver on 9515 (GET without a body); returns its value: a session's or an element's id, else its JSON text.
+    static async Task<string> WebDriver(string path, object body)
+    {
+        using var driver = new HttpClient { BaseAddress = new Uri("http://127.0.0.1:9515/") };
+        HttpResponseMessage response = null;
+        for (int tries = 0; response == null; tries++)
+            try
+            {
+                response = body == null ? await driver.GetAsync(path) : await driver.PostAsync(path, new StringContent(JsonSerializer.Serialize(body), Encoding.UTF8, "application/json"));
+            }
+            catch (HttpRequestException) when (tries < 50)
+            {
+                await Task.Delay(200);
+            }
+        string answer = await response.Content.ReadAsStringAsync();
+        Assert.True(response.IsSuccessStatusCode, answer);
+        JsonNode value = JsonNode.Parse(answer)["value"];
+        if (value is JsonObject found)
+            return found["sessionId"] != null ? "session/" + found["sessionId"] : (string)found["element-6066-11e4-a52e-4f735466cecf"];
+        return value?.ToString();
     }
 
     // Runs one statement on the SQL Server stand-in's database, its values as parameters; returns the first row.
