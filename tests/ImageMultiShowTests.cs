@@ -123,21 +123,23 @@ public class ImageMultiShowTests
                 ["goog:chromeOptions"] = new { binary = "/usr/bin/chromium", args = new[] { "--headless", "--no-sandbox", "--disable-gpu", "--disable-quic", "--no-first-run",
                     "--disable-background-networking", "--disable-component-update", "--disable-sync", "--user-data-dir=" + Directory.CreateTempSubdirectory().FullName } },
                 ["goog:loggingPrefs"] = new { browser = "SEVERE" } } } });
+            Task<string> Script(string script) => WebDriver(browser + "/execute/sync", new { script, args = new object[0] });
+            async Task Click(string css) => await WebDriver(browser + "/element/" + await WebDriver(browser + "/element", new { @using = "css selector", value = css }) + "/click", new { });
             await WebDriver(browser + "/url", new { url = Http.BaseAddress + Page("Client") });
-            Assert.Equal("function", await WebDriver(browser + "/execute/sync", new { script = "return typeof $.messager.confirm", args = new object[0] }));
+            Assert.Equal("function", await Script("return typeof $.messager.confirm"));
             Assert.DoesNotContain("\"source\":\"javascript\"", await WebDriver(browser + "/se/log", new { type = "browser" }));
 
-            await WebDriver(browser + "/element/" + await WebDriver(browser + "/element", new { @using = "css selector", value = "#Image1" }) + "/click", new { });
+            await Click("#Image1");
             string[] windows = JsonNode.Parse(await WebDriver(browser + "/window/handles", null)).AsArray().Select(handle => (string)handle).ToArray();
             Assert.Equal(2, windows.Length);
             await WebDriver(browser + "/window", new { handle = windows[1] });
             Assert.EndsWith(Src(await Http.GetStringAsync(Page("Client"))), await WebDriver(browser + "/url", null));
             await WebDriver(browser + "/window", new { handle = windows[0] });
 
-            await WebDriver(browser + "/execute/sync", new { script = "window.stays = true; FileUpload1.onclick = function (e) { window.chosen = true; e.preventDefault(); }", args = new object[0] });
-            await WebDriver(browser + "/element/" + await WebDriver(browser + "/element", new { @using = "css selector", value = "#Table1 a" }) + "/click", new { });
+            await Script("window.stays = true; FileUpload1.onclick = function (e) { window.chosen = true; e.preventDefault(); }");
+            await Click("#Table1 a");
             await Task.Delay(1000);
-            Assert.Equal("true", await WebDriver(browser + "/execute/sync", new { script = "return window.chosen === true && window.stays === true", args = new object[0] }));
+            Assert.Equal("true", await Script("return window.chosen === true && window.stays === true"));
         }
         finally
         {
