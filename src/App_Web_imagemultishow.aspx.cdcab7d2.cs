@@ -127,7 +127,7 @@ namespace ASP {
                         System.Web.UI.WebControls.TableCell cell = new System.Web.UI.WebControls.TableCell();
                         cell.Attributes.Add("style", "position:relative;");
                         System.Web.UI.WebControls.Label lb = new System.Web.UI.WebControls.Label();
-                        lb.Text = dt.Rows[i]["sFileShowName"].ToString();
+                        lb.Text = System.Web.HttpUtility.HtmlEncode(dt.Rows[i]["sFileShowName"].ToString());
                         lb.Attributes.Add("style", "cursor:pointer;width:100%; height:50px;line-height:50px;color:blue;word-wrap:break-word; display:block;");
                         lb.Attributes.Add("onclick", this.Page.ClientScript.GetPostBackEventReference(this, ("showImage:" + dt.Rows[i]["iRecNo"].ToString())));
                         System.Web.UI.WebControls.Image image = new System.Web.UI.WebControls.Image();
@@ -458,7 +458,7 @@ namespace ASP {
                         cell.Controls.Clear();
                         cell.Attributes.Add("style", "position:relative;background-color:#efefef;");
                         System.Web.UI.WebControls.Label lb = new System.Web.UI.WebControls.Label();
-                        lb.Text = TextBox1.Text;
+                        lb.Text = System.Web.HttpUtility.HtmlEncode(TextBox1.Text);
                         lb.Attributes.Add("style", "cursor:pointer;width:100%; height:50px;line-height:50px;color:blue;word-wrap:break-word; display:block;");
                         lb.Attributes.Add("onclick", this.Page.ClientScript.GetPostBackEventReference(this, ("showImage:" + recnoDt.Rows[0][0].ToString())));
                         System.Web.UI.WebControls.Image image = new System.Web.UI.WebControls.Image();

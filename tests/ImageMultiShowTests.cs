@@ -26,13 +26,13 @@ public class ImageMultiShowTests
     public async Task ShowListsTheImagesOfTheRecordAndShowsTheFirst()
     {
         await Upload(Page("Show"), "one", Png(30, 20), "one.png");
-        await Upload(Page("Show"), "two", Png(30, 20), "two.png");
+        Assert.Contains(">two &amp; &lt;2&gt;</span>", await Upload(Page("Show"), "two & <2>", Png(30, 20), "two.png"));
 
         string view = await Http.GetStringAsync(Page("Show", "view", "&width=200&height=100"));
         Assert.Matches("/Base/imageUpload/images/[0-9-]+/1_Show_" + Run + "_.*_one.png$", Src(view));
         Assert.Contains("style=\"height:100px;width:200px", Regex.Match(view, "<img id=\"Image1\"[^>]*>").Value);
         Assert.Matches("<td id=\"tableCell\\d+\" style=\"[^\"]*background-color[^\"]*\"><span[^>]*>one</span>", view);
-        Assert.Contains(">two</span>", view);
+        Assert.Contains(">two &amp; &lt;2&gt;</span>", view);
         Assert.DoesNotContain("remove.png", view);
         Assert.DoesNotContain("plus.png", view);
 
