@@ -353,7 +353,7 @@ namespace ASP {
                                     + (iSize.ToString() + "KB\")</script>")));
                     return;
                 }
-                if (contentType.Contains("image")) {
+                if ((contentType.Contains("image") && (Array.IndexOf(new string[] {".jpg", ".jpeg", ".png", ".gif", ".bmp"}, Path.GetExtension(FileUpload1.FileName).ToLower()) >= 0))) {
                     string iformid;
                     if ((Request.QueryString["iformid"] == null)) {
                         iformid = "";

@@ -88,6 +88,7 @@ public class ImageMultiShowTests
         Assert.Contains("alert('你还没有选择文件')", await Upload(Page("Refuse"), "none", null, null));
         Assert.Contains("alert(\"文件太大，不能超过1KB\")", await Upload(Page("Refuse", more: "&filesize=1"), "big", Png(300, 150), "big.png"));
         Assert.Contains("alert('文件格式不正确！')", await Upload(Page("Refuse"), "text", Encoding.UTF8.GetBytes("not an image"), "note.txt", "text/plain"));
+        Assert.Contains("alert('文件格式不正确！')", await Upload(Page("Refuse"), "renamed", Png(30, 20), "photo.txt"));
         Assert.Empty(Files("Refuse"));
         Assert.DoesNotContain("tableCell", await Http.GetStringAsync(Page("Refuse")));
     }
