@@ -204,6 +204,9 @@ namespace ASP {
                 irecno = Request.QueryString["irecno"].ToString();
             }
             string sRecNo = iRecNo.ToString();
+            if ((FindControl(("tableCell" + sRecNo)) == null)) {
+                return;
+            }
             string conn = System.Configuration.ConfigurationManager.ConnectionStrings["SysBase"].ConnectionString;
             sysBaseDAL.common.sqlHelper sHelper = new sysBaseDAL.common.sqlHelper(conn);
             string strSql = ("select iRecNo,iTableRecNo,sFileShowName,dInputDate,sYearMonth,sImageID,sFileName FROM [FileUplad] as a where iRecNo=\'" 
@@ -252,6 +255,9 @@ namespace ASP {
                 irecno = Request.QueryString["irecno"].ToString();
             }
             string sRecNo = iRecNo.ToString();
+            if ((FindControl(("tableCell" + sRecNo)) == null)) {
+                return;
+            }
             string conn = System.Configuration.ConfigurationManager.ConnectionStrings["SysBase"].ConnectionString;
             sysBaseDAL.common.sqlHelper sHelper = new sysBaseDAL.common.sqlHelper(conn);
             string strSql = ("select * from FileUplad where iRecNo=\'" + (sRecNo + ("\' delete FROM [FileUplad] where iRecNo=\'" 

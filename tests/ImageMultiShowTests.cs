@@ -61,6 +61,8 @@ public class ImageMultiShowTests
         await Upload(Page("Delete"), "two", Png(30, 20), "two.png");
         string first = Regex.Match(await Http.GetStringAsync(Page("Delete")), @"deleteImage:(\d+)").Groups[1].Value;
         Assert.Equal(4, Files("Delete").Length);
+        await PostBack(Page("Elsewhere"), "deleteImage:" + first);
+        Assert.Contains(">one</span>", await Http.GetStringAsync(Page("Delete")));
 
         string left = await PostBack(Page("Delete"), "deleteImage:" + first);
         Assert.EndsWith("_two.png", Src(left));
