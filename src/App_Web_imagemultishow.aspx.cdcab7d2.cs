@@ -228,7 +228,9 @@ namespace ASP {
                     }
                 }
             }
-            catch {
+            catch (System.Exception ex) {
+                ClientScript.RegisterStartupScript(this.GetType(), "", ("<script>alert(\"" 
+                                + (ex.Message.Replace("\r\n", "\\r\\n").Replace("\n", "\\n") + "\")</script>")));
             }
         }
         
@@ -299,7 +301,9 @@ namespace ASP {
                     showImage(int.Parse(Table1.Rows[0].Cells[0].ID.Substring(9)));
                 }
             }
-            catch {
+            catch (System.Exception ex) {
+                ClientScript.RegisterStartupScript(this.GetType(), "", ("<script>alert(\"" 
+                                + (ex.Message.Replace("\r\n", "\\r\\n").Replace("\n", "\\n") + "\")</script>")));
             }
         }
         
