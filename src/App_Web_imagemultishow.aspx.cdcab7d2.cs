@@ -219,7 +219,7 @@ namespace ASP {
                     TextBox1.Text = dt.Rows[0]["sFileShowName"].ToString();
                 }
                 for (int i = 0; (i < Table1.Rows[0].Cells.Count); i = (i + 1)) {
-                    if ((Table1.Rows[0].Cells[i].ID == ("tableCell" + sRecNo.ToString()))) {
+                    if ((Table1.Rows[0].Cells[i].ID == ("tableCell" + sRecNo))) {
                         Table1.Rows[0].Cells[i].Attributes["style"] = "position:relative;background-color:#efefef;";
                     }
                     else {
@@ -271,10 +271,7 @@ namespace ASP {
                                 + (dt.Rows[0]["sYearMonth"].ToString() + ("//" 
                                 + (iformid + ("_" + (tablename + ("_" + (irecno + ("_" + (dt.Rows[0]["sImageID"].ToString() + ("_" + dt.Rows[0]["sFileName"].ToString()))))))))))));
                     if ((isInFolder(path, pathFile) && File.Exists(pathFile))) {
-                        string pathOriginalFile = (path + ("//" 
-                                    + (dt.Rows[0]["sYearMonth"].ToString() + ("//" 
-                                    + (iformid + ("_" + (tablename + ("_" + (irecno + ("_" + (dt.Rows[0]["sImageID"].ToString() + ("_" + dt.Rows[0]["sFileName"].ToString()))))))))))));
-                        File.Delete(pathOriginalFile);
+                        File.Delete(pathFile);
                     }
                     int idot = dt.Rows[0]["sFileName"].ToString().LastIndexOf(".");
                     string sdot = dt.Rows[0]["sFileName"].ToString().Substring(0, idot);
@@ -283,14 +280,11 @@ namespace ASP {
                                 + (dt.Rows[0]["sYearMonth"].ToString() + ("//" 
                                 + (iformid + ("_" + (tablename + ("_" + (irecno + ("_" + (dt.Rows[0]["sImageID"].ToString() + ("_" + spath))))))))))));
                     if ((isInFolder(path, pathFileSmall) && File.Exists(pathFileSmall))) {
-                        string pathFileSmall2 = (path + ("//" 
-                                    + (dt.Rows[0]["sYearMonth"].ToString() + ("//" 
-                                    + (iformid + ("_" + (tablename + ("_" + (irecno + ("_" + (dt.Rows[0]["sImageID"].ToString() + ("_" + spath))))))))))));
-                        File.Delete(pathFileSmall2);
+                        File.Delete(pathFileSmall);
                     }
                 }
                 for (int i = 0; (i < Table1.Rows[0].Cells.Count); i = (i + 1)) {
-                    if ((Table1.Rows[0].Cells[i].ID == ("tableCell" + sRecNo.ToString()))) {
+                    if ((Table1.Rows[0].Cells[i].ID == ("tableCell" + sRecNo))) {
                         Table1.Rows[0].Cells.RemoveAt(i);
                         break;
                     }
